@@ -13,7 +13,7 @@ var world = new World();
 foreach (var code in input["entityTypes"]) world.Types[(string)code] = new EntityProperties { Code = (string)code };
 foreach (var b in input["blocks"]) world.Blocks.Add(Vec(b));
 var named = new Dictionary<string, Entity>();
-EntityAgent gunner = null;
+EntityAgent gunner = null; // spawned last
 foreach (var e in input["entities"].Append(input["gunner"]))
 {
 	gunner = new EntityAgent { Properties = new() { Code = (string)e["code"], Server = { Attributes = new(e["attributes"]) } }, Alive = (bool?)e["alive"] ?? true };
