@@ -63,18 +63,21 @@ public class GunnerTests
 	}
 
 	[Fact]
-	public void ChoosesTheNearestVisibleTargetWithinMaxDistNeverTheGuarded()
+	public void ChoosesTheNearestVisibleTargetBeyondMinDistWithinMaxDistNeverTheGuarded()
 	{
 		world.Blocks.Add(new Vec3d(0, 1, 3));
 		Add(0, 4);
 		var target = Add(7, 0);
 		Add(0, -10);
+		Add(-2, 0);
 		var task = Task();
 		Assert.True(Search(task));
 		Assert.Same(target, task.targetEntity);
 		var shortSighted = Task(", maxDist: 6");
 		Assert.False(Search(shortSighted));
 		Assert.Null(shortSighted.targetEntity);
+		target.Pos.SetPos(new Vec3d(1, 0, 0));
+		Assert.False(Search(task));
 	}
 
 	[Fact]

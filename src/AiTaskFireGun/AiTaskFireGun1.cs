@@ -61,9 +61,9 @@ public class AiTaskFireGun1 : AiTaskBaseTargetable
 			this.lastSearchTotalMs = this.entity.World.ElapsedMilliseconds;
 			// The search radius is maxDist, but the filter checks are given four times and half
 			// that range.
-			this.targetEntity = partitionUtil.GetNearestInteractableEntity(this.entity.Pos.XYZ, (double)range, (Entity e) => this.IsTargetableEntity(e, range * 4f) && this.hasDirectContact(e, range * 4f, range / 2f));
+			this.targetEntity = partitionUtil.GetNearestInteractableEntity(this.entity.Pos.XYZ, (double)range, (Entity e) => this.IsTargetableEntity(e, range * 4f) && this.hasDirectContact(e, range * 4f, range / 2f) && e.Pos.XYZ.DistanceTo(this.entity.Pos.XYZ) >= this.minDist);
 		}
-		return this.targetEntity?.Alive == true && !IsGuarded(targetEntity);
+		return this.targetEntity?.Alive == true && !IsGuarded(targetEntity) && targetEntity.Pos.XYZ.DistanceTo(entity.Pos.XYZ) >= minDist;
 	}
 
 	
