@@ -44,8 +44,7 @@ public class AiTaskFireGun1 : AiTaskBaseTargetable
 		// With searchWaitMs 1000, a missing or dead target triggers a new search after 1 s.
 		if (this.lastSearchTotalMs + (long)this.searchWaitMs < this.entity.World.ElapsedMilliseconds)
 		{
-			Entity entity = this.targetEntity;
-			if (entity == null || !entity.Alive)
+			if (this.targetEntity == null || !this.targetEntity.Alive)
 			{
 				flag = true;
 			}
@@ -61,7 +60,7 @@ public class AiTaskFireGun1 : AiTaskBaseTargetable
 			this.lastSearchTotalMs = this.entity.World.ElapsedMilliseconds;
 			// The search radius is maxDist, but the filter checks are given four times and half
 			// that range.
-			this.targetEntity = partitionUtil.GetNearestInteractableEntity(this.entity.Pos.XYZ, (double)range, (Entity e) => this.IsTargetableEntity(e, range * 4f) && this.hasDirectContact(e, range * 4f, range / 2f) && e.Pos.XYZ.DistanceTo(this.entity.Pos.XYZ) >= this.minDist);
+			this.targetEntity = partitionUtil.GetNearestInteractableEntity(this.entity.Pos.XYZ, range, (Entity e) => this.IsTargetableEntity(e, range * 4f) && this.hasDirectContact(e, range * 4f, range / 2f) && e.Pos.XYZ.DistanceTo(this.entity.Pos.XYZ) >= this.minDist);
 		}
 		return this.targetEntity?.Alive == true && !IsGuarded(targetEntity) && targetEntity.Pos.XYZ.DistanceTo(entity.Pos.XYZ) >= minDist;
 	}
@@ -111,20 +110,20 @@ public class AiTaskFireGun1 : AiTaskBaseTargetable
 			(float)(this.targetEntity.Pos.Y - this.entity.Pos.Y),
 			(float)(this.targetEntity.Pos.Z - this.entity.Pos.Z)
 		);
-		float desiredYaw = (float)Math.Atan2((double)targetVec.X, (double)targetVec.Z);
+		float desiredYaw = (float)Math.Atan2(targetVec.X, targetVec.Z);
 		float yawDist = GameMath.AngleRadDistance(this.entity.Pos.Yaw, desiredYaw);
 		this.entity.Pos.Yaw += GameMath.Clamp(yawDist, -this.curTurnRadPerSec * dt, this.curTurnRadPerSec * dt);
 		this.entity.Pos.Yaw = this.entity.Pos.Yaw % GameMath.TWOPI;
 		// The aim tolerance is 0.02 rad. While still turning the timer does not advance, so
 		// turning has no time limit.
-		if ((double)Math.Abs(yawDist) > 0.02)
+		if (Math.Abs(yawDist) > 0.02)
 		{
 			return true;
 		}
 		this.startTimeStamp += dt;
 		// Timer is in seconds: with the defaults it fires after 1 s of facing the target and ends
 		// at 1.5 s.
-		if ((double)this.startTimeStamp > (double)this.releaseAtMs / 1000.0)
+		if (this.startTimeStamp > this.releaseAtMs / 1000.0)
 		{
 			// A blocked line is retried every tick until the duration ends. didThrow allows one
 			// shot per run.
@@ -137,15 +136,15 @@ public class AiTaskFireGun1 : AiTaskBaseTargetable
 				entityProjectile.ProjectileStack = new ItemStack();
 				entityProjectile.DropOnImpactChance = 0f;
 				entityProjectile.World = this.entity.World;
-				Vec3d pos = this.entity.Pos.AheadCopy(-0.27).XYZ.AddCopy(0.0, (double)this.entity.LocalEyePos.Y, 0.0);
-				Vec3d xyz = this.targetEntity.Pos.XYZ.AddCopy(0.0, (double)this.targetEntity.LocalEyePos.Y, 0.0);
+				Vec3d pos = this.entity.Pos.AheadCopy(-0.27).XYZ.AddCopy(0.0, this.entity.LocalEyePos.Y, 0.0);
+				Vec3d xyz = this.targetEntity.Pos.XYZ.AddCopy(0.0, this.targetEntity.LocalEyePos.Y, 0.0);
 				// Speed is distance^0.2 minus 1, clamped to 0.11..1. At 10 blocks, 100^0.1 is
 				// about 1.585, giving 0.585.
-				double num2 = Math.Pow((double)pos.SquareDistanceTo(xyz), 0.1);
+				double num2 = Math.Pow(pos.SquareDistanceTo(xyz), 0.1);
 				// The upward bias is distance/240, e.g. 0.042 at 10 blocks, added before
 				// normalizing.
-				Vec3d vec3d = (xyz - pos + new Vec3d(0.0, (double)(pos.DistanceTo(xyz) / 240f), 0.0)).Normalize() * GameMath.Clamp(num2 - 1.0, 0.11000000014901161, 1.0);
-				entityProjectile.Pos.SetPos(this.entity.Pos.AheadCopy(-0.27).XYZ.Add(0.0, (double)this.entity.LocalEyePos.Y, 0.0));
+				Vec3d vec3d = (xyz - pos + new Vec3d(0.0, pos.DistanceTo(xyz) / 240f, 0.0)).Normalize() * GameMath.Clamp(num2 - 1.0, 0.11000000014901161, 1.0);
+				entityProjectile.Pos.SetPos(this.entity.Pos.AheadCopy(-0.27).XYZ.Add(0.0, this.entity.LocalEyePos.Y, 0.0));
 				entityProjectile.Pos.Motion.Set(vec3d);
 				entityProjectile.Pos.SetFrom(entityProjectile.Pos);
 				this.entity.World.SpawnEntity(entityProjectile);
@@ -163,7 +162,7 @@ public class AiTaskFireGun1 : AiTaskBaseTargetable
 				}
 			}
 		}
-		return (double)this.startTimeStamp < (double)this.durationMs / 1000.0;
+		return this.startTimeStamp < this.durationMs / 1000.0;
 	}
 
 	private bool entityInTheWay()
