@@ -15,12 +15,12 @@ public class AiTaskFireGun1 : AiTaskBaseTargetable
 		this.minDist = taskConfig["minDist"].AsFloat(3f);
 		this.minVertDist = taskConfig["minVertDist"].AsFloat(2f);
 		this.maxDist = taskConfig["maxDist"].AsFloat(15f);
-		var ye = taskConfig["projectile"].AsString();
-		this.projectileType = entity.World.GetEntityType(new AssetLocation(ye));
+		var projectileCode = taskConfig["projectile"].AsString();
+		this.projectileType = entity.World.GetEntityType(new AssetLocation(projectileCode));
 		// Without a projectile type ShouldExecute always returns false, so the task never runs.
 		if (this.projectileType == null) {entity.World.Logger.Warning("[AiTaskFireGun] AiTaskFireGun1: projectile entity type '{0}' not found - entity will not shoot. Check the 'projectile' key in the entity json.", new object[]
 		{
-			ye
+			projectileCode
 		});}
 
 		if (taskConfig["shootingsound"].Exists)
@@ -40,21 +40,21 @@ public class AiTaskFireGun1 : AiTaskBaseTargetable
 		{
 			return false;
 		}
-		bool flag = false;
+		bool shouldSearch = false;
 		// With searchWaitMs 1000, a missing or dead target triggers a new search after 1 s.
 		if (this.lastSearchTotalMs + (long)this.searchWaitMs < this.entity.World.ElapsedMilliseconds)
 		{
 			if (this.targetEntity == null || !this.targetEntity.Alive)
 			{
-				flag = true;
+				shouldSearch = true;
 			}
 		}
 		// Every 5 s the search runs even while the current target is alive.
 		if (this.lastSearchTotalMs + (long)this.searchWaitMs * 5L < this.entity.World.ElapsedMilliseconds)
 		{
-			flag = true;
+			shouldSearch = true;
 		}
-		if (flag)
+		if (shouldSearch)
 		{
 			float range = this.maxDist;
 			this.lastSearchTotalMs = this.entity.World.ElapsedMilliseconds;
@@ -137,15 +137,15 @@ public class AiTaskFireGun1 : AiTaskBaseTargetable
 				entityProjectile.DropOnImpactChance = 0f;
 				entityProjectile.World = this.entity.World;
 				Vec3d pos = this.entity.Pos.AheadCopy(-0.27).XYZ.AddCopy(0.0, this.entity.LocalEyePos.Y, 0.0);
-				Vec3d xyz = this.targetEntity.Pos.XYZ.AddCopy(0.0, this.targetEntity.LocalEyePos.Y, 0.0);
+				Vec3d targetPos = this.targetEntity.Pos.XYZ.AddCopy(0.0, this.targetEntity.LocalEyePos.Y, 0.0);
 				// Speed is distance^0.2 minus 1, clamped to 0.11..1. At 10 blocks, 100^0.1 is
 				// about 1.585, giving 0.585.
-				double num2 = Math.Pow(pos.SquareDistanceTo(xyz), 0.1);
+				double distFactor = Math.Pow(pos.SquareDistanceTo(targetPos), 0.1);
 				// The upward bias is distance/240, e.g. 0.042 at 10 blocks, added before
 				// normalizing.
-				Vec3d vec3d = (xyz - pos + new Vec3d(0.0, pos.DistanceTo(xyz) / 240f, 0.0)).Normalize() * GameMath.Clamp(num2 - 1.0, 0.11000000014901161, 1.0);
+				Vec3d velocity = (targetPos - pos + new Vec3d(0.0, pos.DistanceTo(targetPos) / 240f, 0.0)).Normalize() * GameMath.Clamp(distFactor - 1.0, 0.11000000014901161, 1.0);
 				entityProjectile.Pos.SetPos(this.entity.Pos.AheadCopy(-0.27).XYZ.Add(0.0, this.entity.LocalEyePos.Y, 0.0));
-				entityProjectile.Pos.Motion.Set(vec3d);
+				entityProjectile.Pos.Motion.Set(velocity);
 				entityProjectile.Pos.SetFrom(entityProjectile.Pos);
 				this.entity.World.SpawnEntity(entityProjectile);
 				// The sound plays only together with the first start of the animation.
